@@ -58,5 +58,7 @@ namespace KSRe
 				return new OABPartData.PartInfoModuleSubEntry(LocalizationManager.GetTranslation(Game.ResourceDefinitionDatabase.GetDefinitionData(ReUtil.GetResID(r.Split('_')[1])).displayNameKey));
 			}).ToList();
 		}
+
+		protected override void RegisterPartInfoEntries() => AddPartInfoEntry("PartModules/ResourceExtractor/Name", GetEmptyOABStat, GetResourceList);
 	}
 }

@@ -159,7 +159,7 @@ namespace KSRe
                 if (!scienceManager.IsNodeUnlocked("tNode_1v_construction_01"))
                     pad1Spawn?.SetParent(dockUpper?.FindChildRecursive("ksc_campus_generic_warehouse02 (1)"), false);
                 else if (pad1Spawn?.parent?.name != "ksc_launch")
-                    pad1Spawn?.SetParent(dockUpper?.FindChildRecursive("Space Center/LaunchPad 01/ksc_launch"), false);
+                    pad1Spawn?.SetParent(GameObject.Find("Space Center/LaunchPad 01/ksc_launch")?.transform, false);
             }
 
             // Tanks are reparented only after their visibility is set above, so each keeps its own

@@ -235,6 +235,7 @@ namespace KSRe
             travelFirsts = (TravelFirsts)typeof(KSP.Game.TravelLogManager).GetField("_firsts", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(KSP.Game.GameManager.Instance.Game.TravelLogManager);
             if (scienceRegions == null)
             {
+                ReTravelEvents.LoadIcons();
                 scienceRegions = typeof(KSP.Game.Science.ScienceRegionsDataProvider).GetField("_cbToScienceRegions", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(KSP.Game.GameManager.Instance.Game.ScienceManager.ScienceRegionsDataProvider) as Dictionary<string, CelestialBodyScienceRegionsData>;
             }
 

@@ -459,7 +459,7 @@ public class ReTravelEvents
         {
             var item = ____crewItemPool.FetchInstance();
             item.transform.SetParent(content, true);
-            item.Initialize(null, p.PartData.Title, p.GlobalId);
+            item.Initialize(partIcons.GetValueOrDefault(p.PartData.partName), p.PartData.Title, p.GlobalId);
             // Reparenting with worldPositionStays keeps world scale, so local scale is reset to
             // keep the row at its normal size.
             item.GetComponent<RectTransform>().localScale = Vector3.one;
