@@ -61,7 +61,7 @@ namespace KSRe
                 // hurt notice when it applies.
                 if (part.SimObjectComponent.PartOwner.ContainerGroup.GetResourceStoredUnits(helmetRes) != part.SimObjectComponent.PartOwner.ContainerGroup.GetResourceCapacityUnits(helmetRes))
                 {
-                    OnToggleHelmet(false);
+                    toggleHelmet.SetValue(false);
                 }
             }));
         }

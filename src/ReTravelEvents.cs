@@ -174,20 +174,20 @@ public class ReTravelEvents
                 NotificationImportance.High,
                 false, vessel.mainBody.bodyName);
         }
-        else if (IsTravelEventNewForVessel(vessel, eventDef, region))
+        else if (IsTravelEventNewForVessel(vessel, eventDef, LocalizationManager.GetTranslation($"Science/Regions/{region}")))
         {
             // A repeat landing, launch or SOI entry only counts when its region is new for this
             // vessel, and the logged argument becomes the localized region name.
             flightReportArgs[0] = LocalizationManager.GetTranslation($"Science/Regions/{region}");
 
-            if (RePlugin.Kerbals.CareerEventExists(eventDef.EventKey.Replace("milestone", ""), "milestone",
+            if (RePlugin.Kerbals.CareerEventExists(casts[eventDef].Item1.EventKey.Replace("milestone", ""), "milestone",
                     vessel.mainBody.bodyName))
             {
                 var crew = GameManager.Instance.Game.SessionManager.KerbalRosterManager.GetAllKerbalsInVessel(
                     vessel.GlobalId);
                 if (crew.Count > 0)
                     foreach (var kerbal in crew.Select(k => RePlugin.Kerbals.Get(k.NameKey)))
-                        kerbal.AddCareerEvent(eventDef.EventKey.Replace("milestone", ""), "milestone",
+                        kerbal.AddCareerEvent(casts[eventDef].Item1.EventKey.Replace("milestone", ""), "milestone",
                             (int)Math.Round(ut), vessel.mainBody.bodyName);
             }
         }

@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using KSP.Game.Science;
+using SpaceWarp2.API.SaveGameManager;
+using Xunit;
+using static KSRe.RePlugin;
+using static KSRe.Tests.Host;
+
+namespace KSRe.Tests;
+
+public class KerbalTests
+{
+    static void Reload()
+    {
+        var path = Path.GetTempPath() + "ksre-kerbal.json";
+        ModSaves.Save(path);
+        ModSaves.Load(path);
+        Frames(1);
+    }
+
+    [Fact]
+    public void RosterAndCareer()
+    {
+        NewCareer();
+        var v = Vessel("V", new[] { Kerbal("Jeb") });
+        Kerbal("Bill");
+        Kerbal("Val");
+        Roster.RemoveKerbal("Val");
+        Assert.Equal(new[] { "Jeb", "Bill" }, Kerbals.List.Select(k => k.Name));
+        v.SetSituation(ScienceSitutation.Landed, "KerbinKSC");
+        Game.TravelLogManager.OnVesselLaunched(v);
+        Reload();
+        Assert.True(Kerbals.CareerEventExists("Launch", "milestone", "Kerbin"));
+    }
+
+    [Theory]
+    [InlineData("Landed", "Mun")]
+    [InlineData("EVAGround", "Mun", "Minmus")]
+    [InlineData("SOI")]
+    public void CareerKeySurvivesSave(string key, params string[] context)
+    {
+        NewCareer();
+        Kerbal("Jeb");
+        string S() => Kerbals.Get("Jeb").CareerEvents.Select(e => $"{e.Time} {e.EventType} {e.EventKey} {e.Title} {string.Join("|", e.Context)}").Single();
+        Kerbals.Get("Jeb").AddCareerEvent(key, "milestone", 42, context);
+        var saved = S();
+        Reload();
+        Assert.Equal(saved, S());
+    }
+
+    [Fact]
+    public void CrewBecomePals()
+    {
+        NewCareer();
+        Vessel("V", new[] { Kerbal("Jeb", bravery: 0.9f), Kerbal("Bill") });
+        Kerbal("Val");
+        Game.UniverseModel.TimeScale = 3600;
+        Frames(120);
+        var p = RePlugin.KerPals.List.Single();
+        var r = p.Records["Mission"];
+        Frames(120);
+        Assert.True(Math.Abs(p.Records["Mission"]) > Math.Abs(r));
+        p.AddPals("Party", 1);
+        Assert.Equal(p.Records["Mission"], RePlugin.KerPals.TryGetPals("Bill", "Jeb", "Mission"));
+        Assert.Equal(p.Records.Values.Sum(), RePlugin.KerPals.TryGetPals("Jeb", "Bill", null));
+    }
+
+    [Theory]
+    [InlineData(0.06f, "788700>Level 4 Acquaintance")]
+    [InlineData(0.55f, "39C600>Level 5 Friend")]
+    [InlineData(1.5f, "00FF00>Level 8 Best Friend")]
+    [InlineData(-0.1f, "8C7300>Level 3 Tension")]
+    [InlineData(-0.3f, "A65900>Level 1 Rival")]
+    [InlineData(-2f, "FF0000>Level 8 Rival")]
+    public void PalRanks(float pct, string text)
+    {
+        NewCareer();
+        Assert.Equal($"<color=#{text}</color>", RePlugin.KerPals.GetPalStr(pct));
+    }
+
+    // Jeb and Bill: personality 0.5, houses Kerbol and Jool 0.75.
+    [Theory]
+    [InlineData(0, 1, 0.8125)]
+    [InlineData(40, 1, 0.4125)] // gains shrink with the total
+    [InlineData(100, 1, -0.1875)] // and turn to losses
+    [InlineData(0, -1, 0.1875)] // a weak pairing loses
+    public void PalGains(double total, int sign, double factor)
+    {
+        NewCareer();
+        Kerbal("Jeb");
+        Kerbal("Bill", bravery: 1, stupidity: 0);
+        var p = RePlugin.KerPals.Get("Jeb", "Bill");
+        double M(string t) => (p.Modifier("Proximity") - 1 + p.Modifier(t)) * 2;
+        var type = Enumerable.Range(0, 99).Select(i => "T" + i).First(t => Math.Sign(M(t)) == sign);
+        p.Records["Old"] = total;
+        p.AddPals(type, 1);
+        Assert.Equal(M(type) * factor, p.Records[type], 6);
+    }
+
+    [Theory]
+    [InlineData("Jeb", "Bob", 1)] // Plasma, Plasma
+    [InlineData("Jeb", "Bill", 0.75)] // Plasma, Gas: opposed
+    [InlineData("Jeb", "Ann", 0.25)] // Plasma, Rock: complementary
+    [InlineData("Val", "Gus", 0.5)] // Gas+Rock, Ice+Rock: mean of 4 pairs
+    public void HouseSimilarity(string a, string b, float similarity)
+    {
+        NewCareer();
+        Kerbal(a);
+        Kerbal(b);
+        Assert.Equal(similarity, RePlugin.KerPals.Get(a, b).HouseSimilarity);
+    }
+
+    [Theory]
+    [InlineData(-1, "READY", 0, -1)]
+    [InlineData(0, "CAPTAIN", 3, 1.5)] // 2 h: fatigue 2, less 1 a 6 h day
+    [InlineData(1, "CREW", 0, -1)]
+    [InlineData(2, "EVA", 12, -1)] // healed: removed
+    public void StatusFatigueHealing(int seat, string status, double healHours, double left)
+    {
+        NewCareer();
+        var crew = new[] { Kerbal("Jeb"), Kerbal("Bill") };
+        if (seat >= 0)
+            Vessel("V", seat == 1 ? crew.Reverse().ToArray() : crew.Take(3 - seat).ToArray(), eva: seat == 2);
+        Kerbals.StatusUpdate(7200);
+        Kerbals.DailyDamageUpdate(healHours * 3600);
+        var k = Kerbals.Get("Jeb");
+        Assert.Equal(status, k.Status.Split('>')[1]);
+        Assert.Equal(left, k.Damage.GetValueOrDefault("Medicine_Fatigue", -1), 9);
+    }
+}

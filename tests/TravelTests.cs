@@ -1,0 +1,80 @@
+using System.Linq;
+using KSP.Game;
+using KSP.Messages;
+using KSP.Sim.impl;
+using KSP.UI.Flight;
+using UnityEngine;
+using Xunit;
+using S = KSP.Game.Science.ScienceSitutation;
+
+namespace KSRe.Tests
+{
+    public class TravelTests
+    {
+        static TravelLogManager Log => Host.Game.TravelLogManager;
+
+        static string Events(VesselComponent v)
+            => string.Join("|", Log.GetVesselTravelEvents(v).Select(e => e.EventKey + " " + string.Join(",", e.FlightReportArgs)));
+
+        static void Sit(VesselComponent v, S s, string region = null)
+            => Host.Game.ScienceManager.SetVesselScienceSituation(v, s, region);
+
+        [Fact]
+        public void MilestonesReplaceFirsts()
+        {
+            Host.NewCareer();
+            var val = Host.Kerbal("Val");
+            var v = Host.Vessel("X", new[] { val });
+            Sit(v, S.Landed, "KerbinKSC");
+            Log.OnVesselLaunched(v);
+            Sit(v, S.Atmosphere);
+            Sit(v, S.LowOrbit);
+            var eva = Host.Vessel("Val", new[] { val }, eva: true);
+            Sit(eva, S.Landed, "KerbinShores");
+
+            Assert.Equal("vesselAssembly X,1|milestoneLaunch Kerbin,10|milestoneSOI Space,10", Events(v));
+            Assert.Equal("milestoneEVAGround Kerbin,10|milestoneRegion Science/Regions/KerbinShores,10", Events(eva));
+            Assert.Equal(new[] { "Launch Kerbin", "EVAGround Kerbin" },
+                RePlugin.Kerbals.Get("Val").CareerEvents.Select(e => $"{e.EventKey} {e.Context[0]}"));
+            Assert.Equal(new[] { "Launch", "EVAGround", "Region" }, Host.Game.Notifications.Processed
+                .Select(n => n.FirstLine.LocKey.Split("Milestone")[1]));
+            Assert.Equal(41, Host.Game.SessionManager.GetMyAgencyAdditionalSciencePoints());
+        }
+
+        // A body's first is a milestone, a repeat counts in a region new to the vessel; sandbox: stock events.
+        [Theory]
+        [InlineData("Landed", false, false, "milestoneLanded Kerbin,10")]
+        [InlineData("Launched", false, true, "milestoneLaunch Kerbin,10|vesselLaunched Science/Regions/KerbinShores,2")]
+        [InlineData("SOIEntered", true, true, "vesselSOIEntered Kerbin|vesselSOIEntered Kerbin")]
+        public void FirstPerBodyOrNewRegion(string handler, bool sandbox, bool again, string log)
+        {
+            Host.NewCareer(sandbox);
+            var v = Host.Vessel("X", new[] { Host.Kerbal("Val") });
+            v.SetSituation(S.Landed, "KerbinShores");
+            for (int i = again ? 2 : 1; i > 0; i--)
+                typeof(TravelLogManager).GetMethod("OnVessel" + handler).Invoke(Log, new object[] { v });
+            Assert.Equal(log, Events(v));
+            Assert.Equal(sandbox ? 0 : 1, Host.Game.Notifications.Processed.Count);
+            Assert.Equal(!sandbox, RePlugin.Kerbals.Get("Val").CareerEvents.Any());
+        }
+
+        [Fact]
+        public void FlightReport()
+        {
+            Host.NewCareer();
+            var v = Host.Vessel("X", build: v => { v.AddPart(Host.Part("pod")); v.AddPart(Host.Part("tank")); });
+            var ui = FlightReportUIManager.Create();
+            Log.OnVesselLaunched(v);
+            Log.OnVesselRecovered(v);
+            Host.Game.Messages.Publish(new VesselRecoveredMessage { VesselID = v.GlobalId });
+            Host.Frames(3);
+            ui.Hide();
+
+            Assert.Equal(new[] { "Launch 10", "Vessel Age 1" }, ui.ResearchItems.Select(i => $"{i.Title} {i.Science}"));
+            Assert.Equal(new[] { "pod", "tank" }, ui.CrewItems.Select(i => i.Name));
+            Assert.False(ui.transform.Find("Tutorials Section/AccordianContent/Novel Content").gameObject.activeSelf);
+            Assert.Equal("X", ui.FlightStatusText);
+            Assert.Equal(new[] { Color.lightSkyBlue, Color.white }, ui.LogItems.Select(i => i.TextColor));
+        }
+    }
+}
