@@ -39,14 +39,13 @@ public class CampaignTests
         Agencies.TryAddRocketScience("x", 12);
         RePlugin.KerPals.Get("Jeb", "Bill").AddPals("Mission", 1);
         Game.UniverseModel.TimeScale = 1e6;
-        Frames(60); // a daily update
+        Frames(60); // a daily update ran
         Game.UniverseModel.TimeScale = 0;
         var j = Save();
         var text = File.ReadAllText(P);
-        Assert.Equal($"{Mod.SWMetadata.SWInfo.Version} 12 Jeb Bill Jeb|Bill {RePlugin.KerPals.List[0].Records["Mission"]}",
+        Assert.Equal($"{Mod.SWMetadata.SWInfo.Version} 12 Jeb Bill Jeb|Bill {RePlugin.KerPals.List[0].Records["Mission"]} True",
             $"{j["modVersion"]} {j["agencies"][0]["rocketScience"]["x"]} {j["kerbals"][0]["name"]} {j["kerbals"][1]["name"]} "
-            + $"{j["kerpals"][0]["names"]} {j["kerpals"][0]["records"]["Mission"]}");
-        Assert.True((double)j["lastDailyUpdateUT"] > 21600);
+            + $"{j["kerpals"][0]["names"]} {j["kerpals"][0]["records"]["Mission"]} {(double)j["lastDailyUpdateUT"] > 21600}");
         Kerbal("Val");
         ModSaves.Load(P);
         Assert.NotNull(Kerbals.Get("Val"));
@@ -87,10 +86,9 @@ public class CampaignTests
     {
         NewCareer();
         Vessel("V", new[] { Kerbal("Jeb") });
-        Agencies.TryAddRocketScience("x", 2160000, Agencies.List[1]); // 1 a game second
+        Agencies.TryAddRocketScience("x", 2160000, Agencies.List[1]); // 1 a second
         Game.UniverseModel.TimeScale = 3600;
-        var k = Kerbals.Get("Jeb");
-        double F() => k.Damage.GetValueOrDefault("Medicine_Fatigue");
+        double F() => Kerbals.Get("Jeb").Damage.GetValueOrDefault("Medicine_Fatigue");
         double S() => Game.SessionManager.GetMyAgencyAdditionalSciencePoints();
         var t = Until(F);
         var f = F();
@@ -164,7 +162,7 @@ public class CampaignTests
     [InlineData(10, 0, 0, false)]
     [InlineData(40, 101, 0, true)] // over 2.5x
     [InlineData(40, 60, 0, false)] // not over 1.5x
-    [InlineData(40, 0, 1, true)] // at its threshold in 1.5x to 2.5x
+    [InlineData(40, 0, 1, true)] // its threshold in 1.5x-2.5x
     [InlineData(40, 0, -1, false)] // just under it
     public void TechDiscovery(int cost, int science, int band, bool shown)
     {

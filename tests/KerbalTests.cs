@@ -80,12 +80,13 @@ public class KerbalTests
         Assert.Equal($"<color=#{text}</color>", RePlugin.KerPals.GetPalStr(pct));
     }
 
-    // Jeb and Bill: personality 0.5, houses Kerbol and Jool 0.75.
+    // Personality 0.5, houses 0.75.
     [Theory]
     [InlineData(0, 1, 0.8125)]
     [InlineData(40, 1, 0.4125)] // gains shrink with the total
     [InlineData(100, 1, -0.1875)] // and turn to losses
     [InlineData(0, -1, 0.1875)] // a weak pairing loses
+    [InlineData(40, -1, 0.5875)]
     public void PalGains(double total, int sign, double factor)
     {
         NewCareer();
@@ -102,7 +103,7 @@ public class KerbalTests
     [Theory]
     [InlineData("Jeb", "Bob", 1)] // Plasma, Plasma
     [InlineData("Jeb", "Bill", 0.75)] // Plasma, Gas: opposed
-    [InlineData("Jeb", "Ann", 0.25)] // Plasma, Rock: complementary
+    [InlineData("Bill", "Gus", 0.125)] // Gas, Ice+Rock: complementary, other
     [InlineData("Val", "Gus", 0.5)] // Gas+Rock, Ice+Rock: mean of 4 pairs
     public void HouseSimilarity(string a, string b, float similarity)
     {
@@ -114,17 +115,18 @@ public class KerbalTests
 
     [Theory]
     [InlineData(-1, "READY", 0, -1)]
-    [InlineData(0, "CAPTAIN", 3, 1.5)] // 2 h: fatigue 2, less 1 a 6 h day
+    [InlineData(0, "CAPTAIN", 3, 1.5)] // 2 h: 2, less 1 a 6 h day
     [InlineData(1, "CREW", 0, -1)]
+    [InlineData(2, "EVA", 6, 1)]
     [InlineData(2, "EVA", 12, -1)] // healed: removed
-    public void StatusFatigueHealing(int seat, string status, double healHours, double left)
+    public void StatusFatigueHealing(int seat, string status, double heal, double left)
     {
         NewCareer();
         var crew = new[] { Kerbal("Jeb"), Kerbal("Bill") };
         if (seat >= 0)
             Vessel("V", seat == 1 ? crew.Reverse().ToArray() : crew.Take(3 - seat).ToArray(), eva: seat == 2);
         Kerbals.StatusUpdate(7200);
-        Kerbals.DailyDamageUpdate(healHours * 3600);
+        Kerbals.DailyDamageUpdate(heal * 3600);
         var k = Kerbals.Get("Jeb");
         Assert.Equal(status, k.Status.Split('>')[1]);
         Assert.Equal(left, k.Damage.GetValueOrDefault("Medicine_Fatigue", -1), 9);

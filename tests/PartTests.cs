@@ -114,6 +114,7 @@ namespace KSRe.Tests
             Assert.True(shown && HelmetOn(p));
             Helmet(bp, out shown); // short of HelmetBits: no toggle, helmet off
             Assert.False(shown || HelmetOn(bp));
+            Assert.True(RePlugin.Kerbals.Get("Bob").Damage.ContainsKey("Medicine_SpaceExposure"));
             Assert.Contains("[PAL 5000]", GUI.Drawn);
             Assert.Equal(0.06, Units(p, EC), 4);
 

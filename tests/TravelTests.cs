@@ -43,19 +43,20 @@ namespace KSRe.Tests
 
         // A body's first is a milestone, a repeat counts in a region new to the vessel; sandbox: stock events.
         [Theory]
-        [InlineData("Landed", false, false, "milestoneLanded Kerbin,10")]
-        [InlineData("Launched", false, true, "milestoneLaunch Kerbin,10|vesselLaunched Science/Regions/KerbinShores,2")]
-        [InlineData("SOIEntered", true, true, "vesselSOIEntered Kerbin|vesselSOIEntered Kerbin")]
-        public void FirstPerBodyOrNewRegion(string handler, bool sandbox, bool again, string log)
+        [InlineData("Landed", false, 1, "milestoneLanded Kerbin,10")]
+        [InlineData("Launched", false, 3, "milestoneLaunch Kerbin,10|vesselLaunched Science/Regions/KerbinShores,2|vesselLaunched Kerbin")]
+        [InlineData("SOIEntered", true, 2, "vesselSOIEntered Kerbin|vesselSOIEntered Kerbin")]
+        public void FirstPerBodyOrNewRegion(string handler, bool sandbox, int times, string log)
         {
             Host.NewCareer(sandbox);
             var v = Host.Vessel("X", new[] { Host.Kerbal("Val") });
             v.SetSituation(S.Landed, "KerbinShores");
-            for (int i = again ? 2 : 1; i > 0; i--)
+            for (int i = 0; i < times; i++)
                 typeof(TravelLogManager).GetMethod("OnVessel" + handler).Invoke(Log, new object[] { v });
             Assert.Equal(log, Events(v));
             Assert.Equal(sandbox ? 0 : 1, Host.Game.Notifications.Processed.Count);
-            Assert.Equal(!sandbox, RePlugin.Kerbals.Get("Val").CareerEvents.Any());
+            // A repeat in a new region gives the crew the career event again.
+            Assert.Equal(sandbox ? 0 : times == 1 ? 1 : 2, RePlugin.Kerbals.Get("Val").CareerEvents.Count);
         }
 
         [Fact]
