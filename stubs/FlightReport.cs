@@ -68,10 +68,7 @@ namespace KSP.UI.Flight
         private Image _icon;
         private TextMeshProUGUI _eventText;
 
-        public TravelObjectEvent Event { get; private set; }
-        public string Text => _eventText.text;
         public Color TextColor => _eventText.color;
-        public Color IconColor => _icon.color;
 
         internal void Build()
         {
@@ -82,7 +79,6 @@ namespace KSP.UI.Flight
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Initialize(TravelObjectEvent newEvent, string eventText)
         {
-            Event = newEvent;
             _eventText.text = eventText;
             _eventText.color = Color.white;
             _icon.color = Color.white;
@@ -97,8 +93,6 @@ namespace KSP.UI.Flight
 
         public int Science { get; private set; }
         public string Title => _researchTitle.text;
-        public Color TitleColor => _researchTitle.color;
-        public Color IconColor => _researchIcon.color;
 
         internal void Build()
         {
@@ -111,7 +105,6 @@ namespace KSP.UI.Flight
         public void Initialize(Sprite icon, string title, int science)
         {
             Science = science;
-            _researchIcon.sprite = icon;
             _researchIcon.color = Color.white;
             _researchTitle.text = title;
             _researchTitle.color = Color.white;
@@ -121,24 +114,19 @@ namespace KSP.UI.Flight
 
     public class FlightReportCrewItem : MonoBehaviour
     {
-        private Image _portrait;
         private TextMeshProUGUI _nameText;
 
-        public IGGuid Id { get; private set; }
         public string Name => _nameText.text;
-        public Sprite Icon => _portrait.sprite;
 
         internal void Build()
         {
-            _portrait = ReportTree.AddChild<Image>(transform, "Portrait");
+            ReportTree.AddChild<Image>(transform, "Portrait");
             _nameText = ReportTree.AddChild<TextMeshProUGUI>(transform, "Name");
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Initialize(Sprite icon, string name, IGGuid id)
         {
-            Id = id;
-            _portrait.sprite = icon;
             _nameText.text = name;
         }
     }
@@ -166,16 +154,13 @@ namespace KSP.UI.Flight
         public IReadOnlyList<FlightReportLogItem> LogItems => _logItems;
         public IReadOnlyList<FlightReportResearchItem> ResearchItems => _researchItems;
         public IReadOnlyList<FlightReportCrewItem> CrewItems => _crewItems;
-        public bool ShouldDisplayResearchSection => _shouldDisplayResearchSection.GetValue();
         public string FlightStatusText => _flightStatusText.GetValue();
 
         // Host: the report, a tree "FlightReport" with "<Section>/AccordianContent" for the log, research, crew and
         // tutorials, subscribed to the game's messages.
-        public static FlightReportUIManager Create(Transform parent = null)
+        public static FlightReportUIManager Create()
         {
             var root = new GameObject("FlightReport", typeof(RectTransform));
-            if (parent != null)
-                root.transform.SetParent(parent, false);
             var ui = root.AddComponent<FlightReportUIManager>();
             var holder = ReportTree.AddChild<Transform>(root.transform, "Pool");
             holder.gameObject.SetActive(false);
@@ -196,16 +181,6 @@ namespace KSP.UI.Flight
 
         private static RectTransform Section(Transform root, string name)
             => ReportTree.AddChild<RectTransform>(ReportTree.AddChild<RectTransform>(root, name), "AccordianContent");
-
-        // Host: the player opens the report of a vessel in flight.
-        public void Show(IGGuid vesselGuid)
-        {
-            _activeVesselGuid = vesselGuid;
-            IsVisible = true;
-            ResetProperties();
-            UpdateLogData(false);
-            UpdateCrewItems();
-        }
 
         // Host.
         public void Hide() => IsVisible = false;
@@ -241,7 +216,6 @@ namespace KSP.UI.Flight
             AddLogItem(added.Event);
         }
 
-        // The recovery report of the recovered vessel.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnVesselRecovered(MessageCenterMessage msg)
         {

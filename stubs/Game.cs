@@ -16,8 +16,7 @@ namespace KSP.Game
 {
     public enum GameState
     {
-        MainMenu, Loading, SpaceCenter, VehicleAssemblyBuilder, LaunchPad, Runway, FlightView, Map3DView,
-        TrackingStation, ResearchAndDevelopment
+        MainMenu, Loading, SpaceCenter, LaunchPad, FlightView, TrackingStation, ResearchAndDevelopment
     }
 
     public class GameManager : MonoBehaviour
@@ -228,7 +227,7 @@ namespace KSP.Game
 
     public enum NotificationTier { Passive, Alert }
 
-    public enum NotificationImportance { None, Low, Medium, High }
+    public enum NotificationImportance { None, Low, High }
 
     public class NotificationLineItemData
     {
@@ -316,19 +315,12 @@ namespace KSP.UI.Binding
     }
 }
 
-namespace KSP.UI
-{
-    // Placeholder: the mod names this namespace but uses none of its types.
-    public static class UINamespace { }
-}
-
 namespace KSP.Api.CoreTypes
 {
     public class Property<T>
     {
         private T _value;
 
-        public Property() { }
         public Property(T value) { _value = value; }
 
         public T GetValue() => _value;
@@ -339,25 +331,13 @@ namespace KSP.Api.CoreTypes
 
 namespace KSP.Utilities
 {
-    // A dictionary that also keeps its values in insertion order.
     public class DictionaryValueList<TKey, TValue>
     {
         private readonly Dictionary<TKey, TValue> _dictionary = new Dictionary<TKey, TValue>();
-        private readonly List<TValue> _values = new List<TValue>();
-
-        public int Count => _dictionary.Count;
-        public IReadOnlyList<TValue> Values => _values;
-        public TValue this[TKey key] => _dictionary[key];
 
         public bool ContainsKey(TKey key) => _dictionary.ContainsKey(key);
 
-        public bool TryGetValue(TKey key, out TValue value) => _dictionary.TryGetValue(key, out value);
-
-        public void Add(TKey key, TValue value)
-        {
-            _dictionary.Add(key, value);
-            _values.Add(value);
-        }
+        public void Add(TKey key, TValue value) => _dictionary.Add(key, value);
     }
 
     public static class Utils

@@ -11,8 +11,6 @@ namespace I2.Loc
     {
         private static readonly Dictionary<string, string> terms = new Dictionary<string, string>();
 
-        public static IReadOnlyDictionary<string, string> Terms => terms;
-
         public static string GetTranslation(string term, params object[] args)
         {
             if (term == null || !terms.TryGetValue(term, out var text))
@@ -111,11 +109,6 @@ namespace I2.Loc
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public class LocalizedFieldAttribute : Attribute
     {
-        public string Term { get; }
-
-        public LocalizedFieldAttribute(string term)
-        {
-            Term = term;
-        }
+        public LocalizedFieldAttribute(string term) { }
     }
 }

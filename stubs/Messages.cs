@@ -44,7 +44,6 @@ namespace KSP.Messages
         public GameState PreviousState;
         public GameState CurrentState;
 
-        public GameStateChangedMessage() { }
         public GameStateChangedMessage(GameState previousState, GameState currentState)
         {
             PreviousState = previousState;
@@ -56,14 +55,12 @@ namespace KSP.Messages
     {
         public GameState StateBeingEntered;
 
-        public GameStateEnteredMessage() { }
         public GameStateEnteredMessage(GameState state) { StateBeingEntered = state; }
     }
 
     public class PartUnderMouseChanged : MessageCenterMessage
     {
         public PartBehavior newPartUnderMouse;
-        public PartBehavior oldPartUnderMouse;
     }
 
     public class PartSeparatedMessage : MessageCenterMessage

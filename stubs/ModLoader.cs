@@ -33,7 +33,7 @@ namespace SpaceWarp2.API
             SubscribeStateChanges();
 
             var mod = new GameObject(name).AddComponent<T>();
-            mod.SWMetadata = new SWMetadata(name, name, AssemblyVersion(assembly));
+            mod.SWMetadata = new SWMetadata(name, AssemblyVersion(assembly));
             mod.SWLogger = new SWLogger(name);
             mod.SWConfiguration = new SWConfiguration();
 
@@ -330,12 +330,6 @@ namespace ReduxLib.Configuration
         {
             return entries.FirstOrDefault(e => e.Section == section && e.Key == key);
         }
-
-        public void Set(string section, string key, object value)
-        {
-            var entry = Find(section, key) ?? throw new KeyNotFoundException($"No setting [{section}] {key}");
-            entry.BoxedValue = value;
-        }
     }
 }
 
@@ -354,13 +348,11 @@ namespace Redux.ExtraModTypes
     public class SWMetadata
     {
         public string Guid { get; }
-        public string Name { get; }
         public SWInfo SWInfo { get; }
 
-        public SWMetadata(string guid, string name, string version)
+        public SWMetadata(string guid, string version)
         {
             Guid = guid;
-            Name = name;
             SWInfo = new SWInfo(version);
         }
     }

@@ -2,11 +2,9 @@
 // build from the mod's calls. It is not the game's code: behaviour modules, data modules and their properties as plain
 // objects. Parts are built and started by the host through KSP.Sim.impl.VesselComponent.AddPart / StartModules.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using I2.Loc;
-using KSP.Sim;
 using KSP.Sim.Definitions;
 using KSP.Sim.impl;
 using Newtonsoft.Json;
@@ -14,7 +12,7 @@ using UnityEngine;
 
 namespace KSP.Sim.Definitions
 {
-    public enum PartBackingModes { Flight, OAB }
+    public enum PartBackingModes { Flight }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public sealed class KSPStateAttribute : Attribute
@@ -31,10 +29,7 @@ namespace KSP.Sim.Definitions
         public int SortIndex { get; set; }
     }
 
-    public interface IModuleProperty
-    {
-        string ContextKey { get; }
-    }
+    public interface IModuleProperty { }
 
     [Serializable]
     public class ModuleProperty<T> : IModuleProperty
@@ -45,10 +40,8 @@ namespace KSP.Sim.Definitions
         public ModuleProperty(T value, bool readOnly = false)
         {
             this.value = value;
-            IsReadOnly = readOnly;
         }
 
-        [JsonIgnore] public bool IsReadOnly { get; }
         [JsonIgnore] public string ContextKey { get; set; }
 
         public event Action<T> OnChangedValue;
@@ -101,7 +94,6 @@ namespace KSP.Sim.Definitions
     {
         private readonly Dictionary<string, IModuleProperty> properties = new Dictionary<string, IModuleProperty>();
         private readonly Dictionary<IModuleProperty, bool> visible = new Dictionary<IModuleProperty, bool>();
-        private readonly Dictionary<IModuleProperty, int> sortIndex = new Dictionary<IModuleProperty, int>();
         private List<OABPartData.PartInfoModuleEntry> partInfoEntries;
 
         public virtual Type ModuleType => null;
@@ -113,14 +105,12 @@ namespace KSP.Sim.Definitions
 
         public void AddProperty<T>(string contextKey, ModuleProperty<T> property) => properties[contextKey] = property;
 
-        public void SetSortIndex(IModuleProperty property, int index) => sortIndex[property] = index;
+        public void SetSortIndex(IModuleProperty property, int index) { }
 
         public void SetVisible(IModuleProperty property, bool isVisible) => visible[property] = isVisible;
 
-        // Host: shown unless hidden with SetVisible; sort index -1 when never set.
+        // Host: shown unless hidden with SetVisible.
         public bool IsVisible(IModuleProperty property) => !visible.TryGetValue(property, out var v) || v;
-
-        public int GetSortIndex(IModuleProperty property) => sortIndex.TryGetValue(property, out var i) ? i : -1;
 
         // The OAB's part-info hook: the entries the data module registers in RegisterPartInfoEntries.
         public List<OABPartData.PartInfoModuleEntry> GetPartInfoEntries()
@@ -140,7 +130,7 @@ namespace KSP.Sim.Definitions
     }
 
     // The data modules of one part, shared by its behaviour and component modules.
-    public class DataModuleList : IEnumerable<ModuleData>
+    public class DataModuleList
     {
         private readonly List<ModuleData> modules = new List<ModuleData>();
 
@@ -166,15 +156,11 @@ namespace KSP.Sim.Definitions
             data = modules.OfType<T>().FirstOrDefault();
             return data != null;
         }
-
-        public IEnumerator<ModuleData> GetEnumerator() => modules.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class ModuleAction
     {
         public string Name;
-        public KSPActionGroup Group;
         public Action Action;
         public Action<bool> Toggle;
         public ModuleProperty<bool> State;
@@ -190,13 +176,12 @@ namespace KSP.Sim.Definitions
         public PartBackingModes PartBackingMode { get; set; } = PartBackingModes.Flight;
         public PartComponentModule ComponentModule { get; internal set; }
         public virtual Type PartComponentModuleType => null;
-        public IReadOnlyList<ModuleAction> Actions => actions;
 
         protected void AddActionGroupAction(Action action, KSPActionGroup group, string name)
-            => actions.Add(new ModuleAction { Name = name, Group = group, Action = action });
+            => actions.Add(new ModuleAction { Name = name, Action = action });
 
         protected void AddActionGroupAction(Action<bool> action, KSPActionGroup group, string name, ModuleProperty<bool> state)
-            => actions.Add(new ModuleAction { Name = name, Group = group, Toggle = action, State = state });
+            => actions.Add(new ModuleAction { Name = name, Toggle = action, State = state });
 
         // Host: runs the action of that name (a toggle gets the opposite of its property); false when none.
         public bool TriggerAction(string name)
@@ -237,7 +222,6 @@ namespace KSP.Sim.Definitions
         public double staticPressureAtm => SimObjectComponent?.StaticPressureAtm ?? 0;
         public string PartName => SimObjectComponent?.PartName;
         public Transform PartTransform => transform;
-        public IReadOnlyList<PartBehaviourModule> Modules => modules;
 
         public bool IsSimObjectDestroyed() => SimObjectComponent == null || SimObjectComponent.IsDestroyedOrBeingDestroyed;
 
@@ -261,10 +245,7 @@ namespace KSP.Sim.Definitions
         }
     }
 
-    public class VesselBehavior : MonoBehaviour
-    {
-        public VesselComponent SimObjectComponent { get; internal set; }
-    }
+    public class VesselBehavior : MonoBehaviour { }
 }
 
 namespace KSP.OAB

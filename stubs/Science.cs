@@ -7,7 +7,7 @@ using KSP.Sim.impl;
 
 namespace KSP.Game.Science
 {
-    public enum ScienceSitutation { None, Landed, Splashed, Atmosphere, LowOrbit, HighOrbit }
+    public enum ScienceSitutation { None, Landed, Splashed, Atmosphere, LowOrbit }
 
     public enum ScienceReportType { DataType, SampleType }
 
@@ -73,11 +73,7 @@ namespace KSP.Game.Science
         }
     }
 
-    public class CelestialBodyScienceRegionsData
-    {
-        public string BodyName { get; set; }
-        public List<string> RegionIds { get; } = new List<string>();
-    }
+    public class CelestialBodyScienceRegionsData { }
 
     public class ScienceRegionsDataProvider
     {

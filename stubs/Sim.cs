@@ -29,9 +29,9 @@ namespace KSP.Sim
         public override string ToString() => Guid.ToString();
     }
 
-    public enum KSPActionGroup { None, Custom01 }
+    public enum KSPActionGroup { None }
 
-    public enum PartCategories { None, Pods, FuelTank, Engine, Coupling, Structural, Utility }
+    public enum PartCategories { None, Pods, Engine, Coupling }
 
     public class PartData
     {
@@ -85,7 +85,6 @@ namespace KSP.Sim.impl
             return vessel;
         }
 
-        // Runs OnUpdate of every part component module registered with RegisterModuleForUpdates.
         public void UpdateModules(double ut, double dt)
         {
             foreach (var vessel in vessels.ToList())
@@ -161,7 +160,6 @@ namespace KSP.Sim.impl
             DisplayName = name;
             mainBody = body;
             Behavior = behavior;
-            behavior.SimObjectComponent = this;
             VesselScienceRegionSituation = new VesselScienceRegionSituation { ResearchLocation = new ResearchLocation { BodyName = body?.Name }, SituationScalar = 1f };
         }
 
@@ -179,7 +177,6 @@ namespace KSP.Sim.impl
         public bool IsInAtmosphere { get; set; }
         public FlightCtrlState flightCtrlState { get; } = new FlightCtrlState();
         public VesselBehavior Behavior { get; }
-        public Transform transform => Behavior.transform;
         public bool IsDestroyed { get; private set; }
 
         // Host: sets the science situation (body from mainBody).
@@ -389,8 +386,6 @@ namespace KSP.Sim.ResourceSystem
         public bool Equals(ResourceDefinitionID other) => Value == other.Value;
         public override bool Equals(object obj) => obj is ResourceDefinitionID other && Equals(other);
         public override int GetHashCode() => Value;
-        public static bool operator ==(ResourceDefinitionID a, ResourceDefinitionID b) => a.Value == b.Value;
-        public static bool operator !=(ResourceDefinitionID a, ResourceDefinitionID b) => a.Value != b.Value;
         public override string ToString() => Value.ToString();
     }
 
@@ -418,7 +413,6 @@ namespace KSP.Sim.ResourceSystem
         public ResourceDefinitionID GetResourceIDFromName(string name)
             => new ResourceDefinitionID((ushort)(definitions.FindIndex(d => d.name == name) + 1));
 
-        // An unknown id gives null.
         public ResourceDefinitionData GetDefinitionData(ResourceDefinitionID id)
             => id.Value >= 1 && id.Value <= definitions.Count ? definitions[id.Value - 1] : null;
     }

@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using KSP.Game.Science;
 using KSP.Messages;
 using KSP.Sim;
 using KSP.Sim.impl;
@@ -17,11 +16,9 @@ namespace KSP.Game
     {
         public TravelEventFlightReportData(FlightReportStyle style, string messageTemplate)
         {
-            Style = style;
             MessageTemplate = messageTemplate;
         }
 
-        public FlightReportStyle Style { get; }
         public string MessageTemplate { get; }
     }
 
@@ -136,7 +133,6 @@ namespace KSP.Game
         internal bool TryGetEventDefinition(string eventKey, out TravelEventDefinition definition)
             => _eventDefinitions.TryGetValue(eventKey, out definition);
 
-        // Logs an event of a known definition for the vessel and announces it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void AddVesselEvent(VesselComponent vessel, double ut, TravelEventDefinition eventDef, string[] flightReportArgs)
         {
@@ -147,7 +143,6 @@ namespace KSP.Game
             _game.Messages.Publish(new TravelLogEventAdded { Event = travelEvent });
         }
 
-        // In game-time order.
         public List<TravelObjectEvent> GetVesselTravelEvents(VesselComponent vessel)
             => vessel == null ? new List<TravelObjectEvent>() : _objectEvents.Where(e => e.TravelObjectIds.Contains(vessel.GlobalId)).OrderBy(e => e.UT).ToList();
 
@@ -158,8 +153,6 @@ namespace KSP.Game
         public void OnVesselLanded(VesselComponent vessel) => LogVesselEvent(vessel, _eventVesselLanded, _firsts.AddCBLanded);
 
         public void OnVesselSOIEntered(VesselComponent vessel) => LogVesselEvent(vessel, _eventVesselSOIEntered, _firsts.AddSOIReached);
-
-        public void OnVesselDestroyed(VesselComponent vessel) => LogVesselEvent(vessel, _eventVesselDestroyed, null);
 
         public void OnVesselRecovered(VesselComponent vessel) => LogVesselEvent(vessel, _eventVesselRecovered, null);
 
@@ -185,7 +178,6 @@ namespace KSP.Game
             _firsts.AddDiscoverableReached(changed.Vessel, _game.UniverseModel.UniverseTime, now.BodyName, now.ScienceRegion);
         }
 
-        // A new campaign starts with an empty log and no firsts.
         internal void ClearLog()
         {
             _objectEvents.Clear();

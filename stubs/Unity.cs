@@ -32,29 +32,17 @@ namespace UnityEngine
             if (go != null)
                 go.transform.root.gameObject.keepOnClear = true;
         }
-
-        // Host: removes every object, component and coroutine.
-        public static void DestroyAll()
-        {
-            foreach (var go in GameObject.all.ToList())
-                go.destroyed = true;
-            GameObject.all.Clear();
-            MonoBehaviour.live.Clear();
-        }
     }
 
     public class GameObject : Object
     {
         internal static readonly List<GameObject> all = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
-        internal bool destroyed, keepOnClear;
+        internal bool keepOnClear;
 
         public Transform transform { get; private set; }
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -97,7 +85,6 @@ namespace UnityEngine
             var old = transform;
             t.gameObject = this;
             t.localScale = old.localScale;
-            t.localPosition = old.localPosition;
             foreach (var child in old.children)
             {
                 child.parentTransform = t;
@@ -122,7 +109,6 @@ namespace UnityEngine
             foreach (var c in components.ToList())
                 if (!(c is Transform))
                     c.Detach();
-            destroyed = true;
             all.Remove(this);
         }
 
@@ -171,8 +157,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject == null ? default : gameObject.GetComponent<T>();
 
-        public Component GetComponent(Type type) => gameObject?.GetComponent(type);
-
         internal void Detach()
         {
             gameObject?.components.Remove(this);
@@ -187,7 +171,6 @@ namespace UnityEngine
         internal Transform parentTransform;
 
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Vector3 localPosition { get; set; }
 
         public Transform parent
         {
@@ -274,7 +257,6 @@ namespace UnityEngine
             return null;
         }
 
-        // A direct child by name.
         public static GameObject GetChild(this GameObject gameObject, string name)
             => gameObject.transform.children.FirstOrDefault(c => c.name == name)?.gameObject;
     }
@@ -373,7 +355,6 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
-        public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -385,7 +366,6 @@ namespace UnityEngine
             Time.frameCount++;
             Time.deltaTime = deltaTime;
             Time.fixedDeltaTime = deltaTime;
-            Time.time += deltaTime;
             Each(mb => mb.Call("FixedUpdate"));
             Each(mb => mb.Call("Update"));
             Each(mb => mb.StepCoroutines());
@@ -409,7 +389,6 @@ namespace UnityEngine
 
         public Vector2(float x, float y) { this.x = x; this.y = y; }
 
-        public static Vector2 zero => new Vector2(0, 0);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object o) => o is Vector2 v && v == this;
@@ -423,7 +402,6 @@ namespace UnityEngine
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
-        public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
         public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -489,17 +467,13 @@ namespace UnityEngine
         static int Byte(float f) => (int)Math.Round(Mathf.Clamp01(f) * 255f);
 
         public static string ToHtmlStringRGB(Color color) => $"{Byte(color.r):X2}{Byte(color.g):X2}{Byte(color.b):X2}";
-
-        public static string ToHtmlStringRGBA(Color color) => ToHtmlStringRGB(color) + $"{Byte(color.a):X2}";
     }
 
     public static class Mathf
     {
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Round(float f) => (float)Math.Round(f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float InverseLerp(float a, float b, float value) => a == b ? 0f : Clamp01((value - a) / (b - a));
     }
 
@@ -554,14 +528,12 @@ namespace UnityEngine
     public class Material : Object
     {
         public Material(string name) { this.name = name; }
-        public Material(Material source) { name = source.name; }
     }
 
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
 
-        // The first slot.
         public Material material
         {
             get => mats.Length > 0 ? mats[0] : null;

@@ -10,10 +10,7 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
     }
 
-    public class Image : Graphic
-    {
-        public Sprite sprite { get; set; }
-    }
+    public class Image : Graphic { }
 }
 
 namespace TMPro
@@ -30,8 +27,7 @@ namespace UnityEngine.InputSystem
 {
     public enum Key
     {
-        None, Space, Enter, Tab, Escape,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        None, G,
     }
 
     public class KeyControl
@@ -114,9 +110,5 @@ namespace UnityEngine
             if (GUI.horizontal > 0 && --GUI.horizontal == 0)
                 GUI.Add(string.Join(" | ", GUI.row));
         }
-
-        public static void BeginVertical() { }
-
-        public static void EndVertical() { }
     }
 }
