@@ -89,12 +89,18 @@ public class KerbalTests
     [InlineData(40, -1, 0.5875)]
     public void PalGains(double total, int sign, double factor)
     {
-        NewCareer();
-        Kerbal("Jeb");
-        Kerbal("Bill", bravery: 1, stupidity: 0);
-        var p = RePlugin.KerPals.Get("Jeb", "Bill");
+        // The modifiers seed from string hashes, which change per process: Bill's trait is varied until a type gives the sign.
+        KerPals p = null;
+        string type = null;
         double M(string t) => (p.Modifier("Proximity") - 1 + p.Modifier(t)) * 2;
-        var type = Enumerable.Range(0, 99).Select(i => "T" + i).First(t => Math.Sign(M(t)) == sign);
+        for (int n = 0; type == null; n++)
+        {
+            NewCareer();
+            Kerbal("Jeb");
+            Kerbal("Bill", "Trait" + n, bravery: 1, stupidity: 0);
+            p = RePlugin.KerPals.Get("Jeb", "Bill");
+            type = Enumerable.Range(0, 99).Select(i => "T" + i).FirstOrDefault(t => Math.Sign(M(t)) == sign);
+        }
         p.Records["Old"] = total;
         p.AddPals(type, 1);
         Assert.Equal(M(type) * factor, p.Records[type], 6);
