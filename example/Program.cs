@@ -19,8 +19,8 @@ var game = GameManager.Create().Game;
 var universe = game.UniverseModel;
 var roster = game.SessionManager.KerbalRosterManager;
 
-// The game's resources, then the ones the mod's data file (KSRe.json) names.
-foreach (var name in new[] { "ElectricCharge", "MonoPropellant", "HelmetBits", "JetpackBits", "Hydrogen", "Methane", "Ablator" })
+// The game's own resources; the mod's own come with it (KSRe.resources.json).
+foreach (var name in new[] { "ElectricCharge", "MonoPropellant", "Hydrogen", "Methane", "Ablator" })
 {
     game.ResourceDefinitionDatabase.AddDefinition(name, "Resource/DisplayName/" + name);
 }

@@ -16,7 +16,7 @@ namespace KSRe
         public bool PALMiniActive { get; private set; }
 
         private bool appOpen;
-        private List<ReAgency> kscAgencies = new List<ReAgency>();
+        private bool kscReady;
         private Rect appRect = new Rect(200, 120, 520, 300);
         private Rect palRect = new Rect(40, 120, 240, 100);
 
@@ -42,8 +42,8 @@ namespace KSRe
                 UpdatePALMini(false);
         }
 
-        // Keeps the loaded save's agencies; their totals are read live when drawn.
-        public void ReKSC() => kscAgencies = RePlugin.Agencies.List;
+        // The space-centre setup turns the agencies panel on; it draws the campaign loaded now.
+        public void ReKSC() => kscReady = true;
 
         public void SlowUpdate()
         {
@@ -87,7 +87,7 @@ namespace KSRe
             }
 
             GUILayout.Label(LocalizationManager.GetTranslation("KerbalLife/App/Agencies"));
-            foreach (ReAgency agency in kscAgencies)
+            foreach (ReAgency agency in kscReady ? RePlugin.Agencies.List : new List<ReAgency>())
             {
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(agency.Name);
@@ -104,10 +104,9 @@ namespace KSRe
                 GUILayout.Label(LocalizationManager.GetTranslation("KerbalLife/App/Inspecting"));
             else if (inspectTicks == 0)
             {
-                // An EVA kerbal's state is its damage; another part's is its damage records.
+                // Only an EVA kerbal starts an inspection; its state is its damage.
                 VesselComponent vessel = UIPart.PartOwner?.SimulationObject?.Vessel;
-                Dictionary<string, double> state = vessel?.IsKerbalEVA == true ? RePlugin.Kerbals?.Get(vessel.DisplayName)?.Damage
-                    : UIPart.TryGetModule<PartComponentModule_Damage>(out var partDmg) ? partDmg?.DataDmg?.records : null;
+                Dictionary<string, double> state = vessel?.IsKerbalEVA == true ? RePlugin.Kerbals?.Get(vessel.DisplayName)?.Damage : null;
                 GUILayout.Label(LocalizationManager.GetTranslation("KerbalLife/App/Damage", (state?.Values.Sum() ?? 0).ToString("0.#")));
                 foreach (KeyValuePair<string, double> record in state ?? new Dictionary<string, double>())
                     GUILayout.Label($"{record.Key}: {record.Value:0.#}");

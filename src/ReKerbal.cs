@@ -62,7 +62,11 @@ namespace KSRe
         {
             var kerbal = (message as KerbalRemovedFromRoster)?.Kerbal;
             if (kerbal != null)
+            {
                 List.RemoveAll(k => k.Name == kerbal.NameKey);
+                // Its pal pairs go too: a saved pair naming a missing kerbal can't be loaded.
+                RePlugin.KerPals?.List.RemoveAll(p => p.Kerbals.Item1?.Name == kerbal.NameKey || p.Kerbals.Item2?.Name == kerbal.NameKey);
+            }
         }
 
         public bool CareerEventExists(string eventKey, string eventType, params string[] context)

@@ -241,6 +241,8 @@ namespace KSRe
 
             // Clearing this flag lets Update and the slow updates start running.
             loading = false;
+            // The next slow update takes a new baseline rather than measuring from before the load.
+            lastSlowUpdateUT = 0;
             ReUtil.Log("Loaded ✅");
             ReKSC.FacilityProgressionUpdate(false);
 

@@ -155,6 +155,7 @@ namespace KSP.UI.Flight
         public IReadOnlyList<FlightReportResearchItem> ResearchItems => _researchItems;
         public IReadOnlyList<FlightReportCrewItem> CrewItems => _crewItems;
         public string FlightStatusText => _flightStatusText.GetValue();
+        public bool ResearchSectionShown => _shouldDisplayResearchSection.GetValue();
 
         // Host: the report, a tree "FlightReport" with "<Section>/AccordianContent" for the log, research, crew and
         // tutorials, subscribed to the game's messages.

@@ -225,7 +225,7 @@ namespace KSP.Game
         }
     }
 
-    public enum NotificationTier { Passive, Alert }
+    public enum NotificationTier { Alert }
 
     public enum NotificationImportance { None, Low, High }
 

@@ -9,6 +9,7 @@ using System.Runtime.ExceptionServices;
 using HarmonyLib;
 using KSP.Game;
 using KSP.Messages;
+using KSP.Sim.ResourceSystem;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Redux.ExtraModTypes;
@@ -42,6 +43,15 @@ namespace SpaceWarp2.API
             if (File.Exists(csv))
             {
                 I2.Loc.LocalizationManager.LoadCsv(csv);
+            }
+            // The mod's own resources, as the game registers a mod's resource definitions with its assets.
+            var resources = Path.Combine(dir ?? "", name + ".resources.json");
+            if (File.Exists(resources))
+            {
+                foreach (var definition in JsonConvert.DeserializeObject<List<ResourceDefinitionData>>(File.ReadAllText(resources)))
+                {
+                    GameManager.Instance.Game.ResourceDefinitionDatabase.AddDefinition(definition.name, definition.displayNameKey);
+                }
             }
 
             Invoke(mod, "Awake");
@@ -173,18 +183,20 @@ namespace SpaceWarp2.API.SaveGameManager
         }
 
         // Fills the very instances that Register returned (lists replaced, not appended), then calls each load callback.
-        // A mod absent from the file is treated as starting a new campaign.
+        // A mod absent from the file (a save made before it was installed) is handed a fresh instance.
         public static void Load(string path)
         {
             var root = JObject.Parse(File.ReadAllText(path));
             foreach (var r in registrations)
             {
-                if (!root.TryGetValue(r.Guid, out var token) || token.Type != JTokenType.Object)
+                if (root.TryGetValue(r.Guid, out var token) && token.Type == JTokenType.Object)
                 {
-                    NewData(r);
-                    continue;
+                    Fill(r, token.ToString(Formatting.None));
                 }
-                Fill(r, token.ToString(Formatting.None));
+                else
+                {
+                    Reset(r);
+                }
                 r.OnLoad(r.Data);
             }
         }
@@ -241,19 +253,15 @@ namespace ReduxLib.Configuration
     {
         public string Section { get; }
         public string Key { get; }
-        public string Description { get; }
         public abstract Type SettingType { get; }
         public abstract object DefaultBoxed { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(string section, string key, string description)
+        protected ConfigEntryBase(string section, string key)
         {
             Section = section;
             Key = key;
-            Description = description;
         }
-
-        public override string ToString() => $"[{Section}] {Key} = {BoxedValue} (default {DefaultBoxed}): {Description}";
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
@@ -266,28 +274,13 @@ namespace ReduxLib.Configuration
         public override object BoxedValue
         {
             get => Value;
-            set => Value = Convert(value);
+            set => Value = (T)value;
         }
 
-        public ConfigEntry(string section, string key, T defaultValue, string description) : base(section, key, description)
+        public ConfigEntry(string section, string key, T defaultValue) : base(section, key)
         {
             DefaultValue = defaultValue;
             Value = defaultValue;
-        }
-
-        // Accepts a T, or text/number convertible to it (enums by name or number).
-        private static T Convert(object value)
-        {
-            if (value is T t)
-            {
-                return t;
-            }
-            var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            if (type.IsEnum)
-            {
-                return value is string s ? (T)Enum.Parse(type, s, true) : (T)Enum.ToObject(type, value);
-            }
-            return (T)System.Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 
@@ -321,7 +314,7 @@ namespace ReduxLib.Configuration
             {
                 return existing as ConfigEntry<T> ?? throw new InvalidOperationException($"[{section}] {key} is bound as {existing.SettingType.Name}");
             }
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(section, key, defaultValue);
             entries.Add(entry);
             return entry;
         }
@@ -359,9 +352,6 @@ namespace Redux.ExtraModTypes
 
     public class SWLogger
     {
-        // Every line logged by any mod, in order, for the host to print.
-        public static List<string> Lines { get; } = new List<string>();
-
         public string Source { get; }
 
         public SWLogger(string source)
@@ -371,9 +361,7 @@ namespace Redux.ExtraModTypes
 
         public void LogMessage(object message)
         {
-            var line = $"[{Source}] {message?.ToString() ?? "null"}";
-            Lines.Add(line);
-            Console.WriteLine(line);
+            Console.WriteLine($"[{Source}] {message?.ToString() ?? "null"}");
         }
     }
 

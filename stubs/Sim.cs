@@ -171,8 +171,8 @@ namespace KSP.Sim.impl
         public CelestialBodyComponent mainBody { get; set; }
         public VesselScienceRegionSituation VesselScienceRegionSituation { get; set; }
         public bool IsKerbalEVA => SimulationObject.IsKerbal;
-        public bool Debris { get; set; }
-        public bool IsDebris() => Debris;
+        // Nothing in this host breaks off as debris.
+        public bool IsDebris() => false;
         public double SrfSpeedMagnitude { get; set; }
         public bool IsInAtmosphere { get; set; }
         public FlightCtrlState flightCtrlState { get; } = new FlightCtrlState();

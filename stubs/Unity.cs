@@ -21,8 +21,6 @@ namespace UnityEngine
         {
             if (obj is GameObject go)
                 go.DestroyTree();
-            else if (obj is Component c && !(c is Transform))
-                c.Detach();
         }
 
         // Kept by GameObject.ClearScene.
@@ -172,11 +170,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
@@ -418,10 +412,8 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1, 1, 1);
-        public static Color black => new Color(0, 0, 0);
         public static Color red => new Color(1, 0, 0);
         public static Color green => new Color(0, 1, 0);
-        public static Color clear => new Color(0, 0, 0, 0);
         // CSS LightSkyBlue, #87CEFA.
         public static Color lightSkyBlue => new Color(0x87 / 255f, 0xCE / 255f, 0xFA / 255f);
 
@@ -440,27 +432,13 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
-        static readonly Dictionary<string, Color> named = new Dictionary<string, Color>
-        {
-            ["white"] = Color.white, ["black"] = Color.black, ["red"] = Color.red, ["green"] = Color.green, ["clear"] = Color.clear,
-        };
-
-        // "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or a colour name; on failure false and a zero colour.
+        // "#RRGGBB"; on failure false and a zero colour.
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
             color = default;
-            if (string.IsNullOrEmpty(htmlString))
+            if (htmlString?.Length != 7 || htmlString[0] != '#' || !uint.TryParse(htmlString.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var v))
                 return false;
-            if (htmlString[0] != '#')
-                return named.TryGetValue(htmlString.ToLowerInvariant(), out color);
-            var hex = htmlString.Substring(1);
-            if (hex.Length == 3 || hex.Length == 4)
-                hex = string.Concat(hex.Select(ch => new string(ch, 2)));
-            if ((hex.Length != 6 && hex.Length != 8) || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var v))
-                return false;
-            if (hex.Length == 6)
-                v = (v << 8) | 0xFF;
-            color = new Color((v >> 24) / 255f, ((v >> 16) & 0xFF) / 255f, ((v >> 8) & 0xFF) / 255f, (v & 0xFF) / 255f);
+            color = new Color((v >> 16) / 255f, ((v >> 8) & 0xFF) / 255f, (v & 0xFF) / 255f);
             return true;
         }
 

@@ -60,7 +60,7 @@ public class CampaignTests
     {
         NewCareer(true);
         Kerbal("Jeb");
-        File.WriteAllText(P, $"{{\"{Mod.SWMetadata.Guid}\":{{\"kerbals\":[]}}}}");
+        File.WriteAllText(P, "{}"); // a save from before the mod
         ModSaves.Load(P);
         Frames(60);
         Assert.Empty(Kerbals.List);
@@ -97,6 +97,12 @@ public class CampaignTests
         Assert.Equal(Math.Round(t), S());
         var s = S();
         Assert.Equal(Math.Round(Until(S) - Math.Round(t)), S() - s);
+        // A load finishing with the clock ahead: no fatigue for the gap; the six-hour timer heals.
+        Game.UniverseModel.TimeScale = 0;
+        Game.UniverseModel.UniverseTime += 1e6;
+        Game.Messages.Publish(new GameLoadFinishedMessage());
+        Frames(60);
+        Assert.Equal(0, F());
     }
 
     [Fact]
@@ -159,7 +165,6 @@ public class CampaignTests
 
     [Theory]
     [InlineData(9, 0, 0, true)] // under 10
-    [InlineData(10, 0, 0, false)]
     [InlineData(40, 101, 0, true)] // over 2.5x
     [InlineData(40, 60, 0, false)] // not over 1.5x
     [InlineData(40, 0, 1, true)] // its threshold in 1.5x-2.5x

@@ -5,7 +5,6 @@ using KSP.Game;
 using KSP.Messages;
 using KSP.Sim;
 using KSP.Sim.impl;
-using Redux.ExtraModTypes;
 using SpaceWarp2.API;
 using SpaceWarp2.API.SaveGameManager;
 using UnityEngine;
@@ -49,9 +48,8 @@ namespace KSRe.Tests
             Mod = ModLoader.Load<RePlugin>();
             // Kept by GameObject.ClearScene, as the game keeps its mods.
             UnityEngine.Object.DontDestroyOnLoad(Mod);
-            var names = new[] { "ElectricCharge", "MonoPropellant" }.Concat(ReUtil.Configs.ResMaps["EVA"])
-                .Concat(ReUtil.Configs.ResMaps.Keys.Where(k => k != "EVA").Select(k => k.Split('_').Last()));
-            foreach (var name in names)
+            // The game's own resources; the mod's come with it.
+            foreach (var name in new[] { "ElectricCharge", "MonoPropellant", "Hydrogen", "Methane", "Ablator" })
                 Game.ResourceDefinitionDatabase.AddDefinition(name, "Resource/DisplayName/" + name);
         }
 
@@ -87,7 +85,6 @@ namespace KSRe.Tests
             game.Notifications.Processed.Clear();
             foreach (var entry in Mod.SWConfiguration.Entries)
                 entry.BoxedValue = entry.DefaultBoxed;
-            SWLogger.Lines.Clear();
 
             game.StartNewCampaign(sandbox);
             ModSaves.NewGame();

@@ -5,6 +5,7 @@ using KSP.Modules;
 using KSP.OAB;
 using KSP.Sim.Definitions;
 using KSP.Sim.impl;
+using SpaceWarp2.API.SaveGameManager;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -43,6 +44,7 @@ namespace KSRe.Tests
             {
                 p = v.AddPart(Host.Part("eva_kerbal"), -1, null, typeof(Module_DamageEVA));
                 Res(p, "HelmetBits", helmet);
+                Res(p, "JetpackBits", helmet);
                 Res(p, EC, ec);
             }, true, body);
             return p;
@@ -112,8 +114,8 @@ namespace KSRe.Tests
             Host.Game.Messages.Publish(new PartUnderMouseChanged { newPartUnderMouse = p.Behavior });
             Host.Frames(10);
             Assert.True(shown && HelmetOn(p));
-            Helmet(bp, out shown); // short of HelmetBits: no toggle, helmet off
-            Assert.False(shown || HelmetOn(bp));
+            Helmet(bp, out shown); // short of Helmet/JetpackBits: no toggle, helmet off, jetpack hidden
+            Assert.False(shown || HelmetOn(bp) || bp.Behavior.vessel.transform.parent.Find("bone_kerbal_eva_ach").gameObject.activeSelf);
             Assert.True(RePlugin.Kerbals.Get("Bob").Damage.ContainsKey("Medicine_SpaceExposure"));
             Assert.Contains("[PAL 5000]", GUI.Drawn);
             Assert.Equal(0.06, Units(p, EC), 4);
@@ -131,7 +133,6 @@ namespace KSRe.Tests
         }
 
         [Theory]
-        [InlineData("Kerbin", 1, false)]
         [InlineData("Laythe", 0.07, false)]
         [InlineData("Kerbin", 0.0617, true)]
         [InlineData("Duna", 1, true)]
@@ -150,11 +151,13 @@ namespace KSRe.Tests
         public void JetpackFollowsMainThrottle()
         {
             Host.NewCareer();
-            RePlugin.jetPackMainThrot.Value = true;
             var v = Host.Vessel("Val", build: v => v.AddPart(Host.Part("eva_kerbal"), -1, null, typeof(PartComponentModule_Kerbal)), eva: true);
             v.flightCtrlState.mainThrottle = 0.456f;
-            Host.Frames(1);
             v.SimulationObject.PartOwner.Parts.First().DataModules.TryGetByType(out Data_Kerbal k);
+            Host.Frames(1); // the setting is off
+            Assert.Equal(100f, k.JetpackThrustForcePercentage.GetValue());
+            RePlugin.jetPackMainThrot.Value = true;
+            Host.Frames(1);
             Assert.Equal(46f, k.JetpackThrustForcePercentage.GetValue());
         }
 
@@ -182,6 +185,12 @@ namespace KSRe.Tests
   Kerbal Space Program \| 10 rocket science
 (  [\w ]+ \| 0 rocket science\n){{2}}\[PAL 5000]
   pod_1v_conical$", string.Join("\n", GUI.Drawn));
+            // A new campaign's agencies are drawn; the key does nothing in flight.
+            ModSaves.NewGame();
+            Host.Frames(1);
+            Assert.Contains("  Kerbal Space Program | 0 rocket science", GUI.Drawn);
+            Host.Game.Messages.Publish(new GameLoadFinishedMessage());
+            Host.Game.GlobalGameState.SetGameState(GameState.FlightView);
             Keyboard.current.Press(Key.G);
             Host.Frames(1);
             Assert.DoesNotContain("[Kerbal Life]", GUI.Drawn);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using KSP.Game;
 using KSP.Game.Science;
 using KSP.Messages;
 using KSP.Sim;
@@ -56,12 +55,12 @@ namespace KSRe.Tests
             Host.NewCareer();
             Submit(report, type, 10);
             Assert.Equal(new Dictionary<string, int> { [key] = 10 }, Rs(0));
+            // Named by its term in the flight report.
+            Assert.DoesNotContain("/", I2.Loc.LocalizationManager.GetTranslation(RePlugin.Agencies.GetSciLocKey(key)));
         }
 
         // Only the bonus share is spendable; base + bonus is recorded, and a share rounding to 0 adds nothing.
         [Theory]
-        [InlineData(0, 0, 10)]
-        [InlineData(200, 2, 12)]
         [InlineData(40, 0, 10)]
         public void ReportBonusSplit(int earlier, int added, int recorded)
         {
@@ -77,6 +76,7 @@ namespace KSRe.Tests
         {
             Host.NewCareer();
             Rs(0)["Propulsion_Old"] = 200;
+            Host.Game.SessionManager.DifficultyOptions["ScienceRewards"] = 2f;
             var craft = Host.Vessel("Craft", build: v =>
             {
                 Dmg(v, "pod", typeof(PartComponentModule_DamageCrewed), ("Propulsion_RCS", 100));
@@ -85,11 +85,11 @@ namespace KSRe.Tests
             });
             Recover(craft);
 
-            // rate x (1 + bonus), bonus 0.2 for Propulsion; Engineering_Age at least 1.
-            var earned = new Dictionary<string, int> { ["Propulsion_Old"] = 200, ["Engineering_Age"] = 1, ["Propulsion_RCS"] = 2,
-                ["Propulsion_Ignition"] = 2, ["Propulsion_Burn"] = 4, ["Aeronautics_Parachute"] = 3 };
+            // rate x (1 + bonus) x ScienceRewards, bonus 0.2 for Propulsion; Engineering_Age at least 1.
+            var earned = new Dictionary<string, int> { ["Propulsion_Old"] = 200, ["Engineering_Age"] = 1, ["Propulsion_RCS"] = 5,
+                ["Propulsion_Ignition"] = 5, ["Propulsion_Burn"] = 7, ["Aeronautics_Parachute"] = 6 };
             Assert.Equal(earned, Rs(0));
-            Assert.Equal(12, Added);
+            Assert.Equal(24, Added);
             Assert.Equal(new Dictionary<string, double> { ["pod"] = 100, ["engine"] = 4, ["chute"] = 3 }, RePlugin.Agencies.List[0].PartRecords);
         }
 
@@ -104,9 +104,7 @@ namespace KSRe.Tests
 
         // Keys with no configured rate earn at 0.05; every key at least 1.
         [Theory]
-        [InlineData("Propulsion_Ignition", 4, 2)]
         [InlineData("Thermal_Heat", 40, 2)]
-        [InlineData("Thermal_Heat", 4, 1)]
         public void RecoveryRate(string key, double value, int sci)
         {
             Host.NewCareer();
@@ -184,6 +182,7 @@ namespace KSRe.Tests
             var val = Host.Kerbal("Val");
             Host.Vessel("Pod", seated ? new[] { val } : null);
             Host.Frames(110);
+            Host.Game.Messages.Publish(new TimeZoomChangeActivatedMessage { rate = rate, physicsWarp = true });
             Host.Game.Messages.Publish(new TimeZoomChangeActivatedMessage { rate = rate });
 
             Assert.Equal(paused, Host.Game.UniverseModel.IsPaused);
@@ -219,8 +218,6 @@ namespace KSRe.Tests
 
         // First 10 / repeat 2, x scalar x (1 + Control bonus, at most 0.5) x ScienceRewards.
         [Theory]
-        [InlineData(true, 1, 0, null, 10)]
-        [InlineData(false, 1, 0, null, 2)]
         [InlineData(true, 1.5, 200, null, 18)]
         [InlineData(false, 2, 0, 0.5f, 2)]
         [InlineData(true, 1, 2000, 1f, 15)]

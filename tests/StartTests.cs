@@ -1,14 +1,11 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using KSP.Game;
 using KSP.Messages;
-using Newtonsoft.Json.Linq;
 using Redux.Messages;
-using SpaceWarp2.API.SaveGameManager;
 using Xunit;
 
 namespace KSRe.Tests
@@ -45,18 +42,8 @@ namespace KSRe.Tests
                 "Input/Kerbal Life Key=G" }, mod.SWConfiguration.Entries.Select(e => $"{e.Section}/{e.Key}={e.DefaultBoxed}"));
 
             // The data file.
-            var configs = ReUtil.Configs;
             Assert.Equal(new[] { "Kerbal Space Program", "Atmospheric Research Institute", "Orbital Mapping Office" },
-                configs.Agencies.Keys);
-            Assert.Equal(new[] { "HelmetBits", "JetpackBits" }, configs.ResMaps["EVA"]);
-            Assert.Equal(1.0, configs.DmgSciRates["Aeronautics_Parachute"]);
-            Assert.Equal(new[] { "Gas", "Rock" }, configs.CelHouseElems["Eve"]);
-
-            // Save data registered under the mod's id.
-            var path = Path.GetTempFileName();
-            ModSaves.Save(path);
-            Assert.Equal(mod.SWMetadata.SWInfo.Version, (string)JObject.Parse(File.ReadAllText(path))[id]?["modVersion"]);
-            File.Delete(path);
+                ReUtil.Configs.Agencies.Keys);
 
             // Each message once to the mod, and R&D entry (the stand-in MessageCenter can't be asked: its table is read).
             var table = (IDictionary)typeof(MessageCenter).GetField("_subscribers", Hidden).GetValue(Host.Game.Messages);

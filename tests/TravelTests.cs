@@ -76,6 +76,10 @@ namespace KSRe.Tests
             Assert.False(ui.transform.Find("Tutorials Section/AccordianContent/Novel Content").gameObject.activeSelf);
             Assert.Equal("X", ui.FlightStatusText);
             Assert.Equal(new[] { Color.lightSkyBlue, Color.white }, ui.LogItems.Select(i => i.TextColor));
+            // Sandbox: no research section.
+            Host.NewCareer(true);
+            ui.ResetProperties();
+            Assert.False(ui.ResearchSectionShown);
         }
     }
 }
