@@ -65,7 +65,7 @@ namespace KSRe
             {
                 List.RemoveAll(k => k.Name == kerbal.NameKey);
                 // Its pal pairs go too: a saved pair naming a missing kerbal can't be loaded.
-                RePlugin.KerPals?.List.RemoveAll(p => p.Kerbals.Item1?.Name == kerbal.NameKey || p.Kerbals.Item2?.Name == kerbal.NameKey);
+                RePlugin.KerPals.List.RemoveAll(p => p.Kerbals.Item1.Name == kerbal.NameKey || p.Kerbals.Item2.Name == kerbal.NameKey);
             }
         }
 
