@@ -252,10 +252,11 @@ public class ReTravelEvents
 
             if (newSit.BodyName == "Kerbin")
             {
-                // Returning to Kerbin's atmosphere counts only for a vessel that has already been
-                // logged in space, either as a region or as the SOI milestone.
-                if (!IsTravelEventNewForVessel(vMsg.Vessel, evVesselRegion, space) ||
-                    !IsTravelEventNewForVessel(vMsg.Vessel, evMilestoneSOI, space))
+                // Returning to Kerbin's atmosphere counts once, and only for a vessel that has already
+                // been logged in space, either as a region or as the SOI milestone.
+                if (IsTravelEventNewForVessel(vMsg.Vessel, evVesselRegion, region) &&
+                    (!IsTravelEventNewForVessel(vMsg.Vessel, evVesselRegion, space) ||
+                    !IsTravelEventNewForVessel(vMsg.Vessel, evMilestoneSOI, space)))
                 {
                     if (!ReUtil.IsGameSandbox())
                     {
@@ -455,7 +456,7 @@ public class ReTravelEvents
         content?.Find("BTN-Simple-A")?.gameObject?.SetActive(false);
         if (content == null) return;
             
-        foreach (var p in RePlugin.activeVessel?.SimulationObject?.PartOwner?.Parts)
+        foreach (var p in RePlugin.activeVessel?.SimulationObject?.PartOwner?.Parts ?? Enumerable.Empty<PartComponent>())
         {
             var item = ____crewItemPool.FetchInstance();
             item.transform.SetParent(content, true);

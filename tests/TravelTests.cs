@@ -29,16 +29,18 @@ namespace KSRe.Tests
             Log.OnVesselLaunched(v);
             Sit(v, S.Atmosphere);
             Sit(v, S.LowOrbit);
+            for (int i = 0; i < 2; i++) { Sit(v, S.Atmosphere); Sit(v, S.LowOrbit); } // one re-entry event
             var eva = Host.Vessel("Val", new[] { val }, eva: true);
             Sit(eva, S.Landed, "KerbinShores");
 
-            Assert.Equal("vesselAssembly X,1|milestoneLaunch Kerbin,10|milestoneSOI Space,10", Events(v));
+            Assert.Equal("vesselAssembly X,1|milestoneLaunch Kerbin,10|milestoneSOI Space,10"
+                + "|vesselRegion CelestialBody/Kerbin Science/Situations/Atmosphere,2|vesselRegion Space,2", Events(v));
             Assert.Equal("milestoneEVAGround Kerbin,10|milestoneRegion Science/Regions/KerbinShores,10", Events(eva));
             Assert.Equal(new[] { "Launch Kerbin", "EVAGround Kerbin" },
                 RePlugin.Kerbals.Get("Val").CareerEvents.Select(e => $"{e.EventKey} {e.Context[0]}"));
             Assert.Equal(new[] { "Launch", "EVAGround", "Region" }, Host.Game.Notifications.Processed
                 .Select(n => n.FirstLine.LocKey.Split("Milestone")[1]));
-            Assert.Equal(41, Host.Game.SessionManager.GetMyAgencyAdditionalSciencePoints());
+            Assert.Equal(45, Host.Game.SessionManager.GetMyAgencyAdditionalSciencePoints());
         }
 
         // A body's first is a milestone, a repeat counts in a region new to the vessel; sandbox: stock events.
@@ -78,8 +80,11 @@ namespace KSRe.Tests
             Assert.Equal(new[] { Color.lightSkyBlue, Color.white }, ui.LogItems.Select(i => i.TextColor));
             // Sandbox: no research section.
             Host.NewCareer(true);
+            ui = FlightReportUIManager.Create();
             ui.ResetProperties();
             Assert.False(ui.ResearchSectionShown);
+            ui.UpdateCrewItems(); // no active vessel: no part rows
+            Assert.Empty(ui.CrewItems);
         }
     }
 }
