@@ -41,6 +41,7 @@ public class CampaignTests
         Game.UniverseModel.TimeScale = 1e6;
         Frames(60); // a daily update ran
         Game.UniverseModel.TimeScale = 0;
+        Frames(60); // a slow update with the time stopped: none after the load moves the daily timer
         var j = Save();
         var text = File.ReadAllText(P);
         Assert.Equal($"{Mod.SWMetadata.SWInfo.Version} 12 Jeb Bill Jeb|Bill {RePlugin.KerPals.List[0].Records["Mission"]} True",
