@@ -143,7 +143,7 @@ public class ReTravelEvents
 
         // Maps each stock event to its milestone definition and to the firsts table that records
         // whether a body has already seen it.
-        var casts = new Dictionary<TravelEventDefinition, Tuple<TravelEventDefinition, DictionaryValueList<string, TravelSimObjectFirst>>>
+        var milestones = new Dictionary<TravelEventDefinition, Tuple<TravelEventDefinition, DictionaryValueList<string, TravelSimObjectFirst>>>
         {
             [____eventVesselLaunched] = Tuple.Create(evMilestoneLaunch, ____firsts.CBLaunched),
             [____eventVesselLanded] = Tuple.Create(evMilestoneLanded, ____firsts.CBLanded),
@@ -151,18 +151,18 @@ public class ReTravelEvents
         };
 
         // Any other stock event passes through untouched.
-        if (!casts.ContainsKey(eventDef)) return;
+        if (!milestones.ContainsKey(eventDef)) return;
 
         // Checked before the base method runs, so the first-per-body tables do not yet hold this
         // body; a true value means this event is the body's first.
-        var mbFirst = !casts[eventDef].Item2.ContainsKey(vessel.mainBody.Name);
+        var mbFirst = !milestones[eventDef].Item2.ContainsKey(vessel.mainBody.Name);
         var region = vessel.VesselScienceRegionSituation.ResearchLocation.ScienceRegion;
 
         if (mbFirst)
         {
             // Swapping the definition by ref makes the base method log the milestone event in
             // place of the stock one.
-            eventDef = casts[eventDef].Item1;
+            eventDef = milestones[eventDef].Item1;
             var crew = GameManager.Instance.Game.SessionManager.KerbalRosterManager.GetAllKerbalsInVessel(
                 vessel.GlobalId);
             if (crew.Count > 0)
@@ -180,14 +180,14 @@ public class ReTravelEvents
             // vessel, and the logged argument becomes the localized region name.
             flightReportArgs[0] = LocalizationManager.GetTranslation($"Science/Regions/{region}");
 
-            if (RePlugin.Kerbals.CareerEventExists(casts[eventDef].Item1.EventKey.Replace("milestone", ""), "milestone",
+            if (RePlugin.Kerbals.CareerEventExists(milestones[eventDef].Item1.EventKey.Replace("milestone", ""), "milestone",
                     vessel.mainBody.bodyName))
             {
                 var crew = GameManager.Instance.Game.SessionManager.KerbalRosterManager.GetAllKerbalsInVessel(
                     vessel.GlobalId);
                 if (crew.Count > 0)
                     foreach (var kerbal in crew.Select(k => RePlugin.Kerbals.Get(k.NameKey)))
-                        kerbal.AddCareerEvent(casts[eventDef].Item1.EventKey.Replace("milestone", ""), "milestone",
+                        kerbal.AddCareerEvent(milestones[eventDef].Item1.EventKey.Replace("milestone", ""), "milestone",
                             (int)Math.Round(ut), vessel.mainBody.bodyName);
             }
         }
@@ -195,15 +195,15 @@ public class ReTravelEvents
 
         // Control keys come from the milestone template suffix, e.g.
         // "Flight/FlightReport/Log/MilestoneLanded" gives "Control_Landed"; for a non-first the
-        // original definition was never swapped, so the lookup goes through casts to reach the
+        // original definition was never swapped, so the lookup goes through milestones to reach the
         // milestone template.
         var newSci =
             RePlugin.Agencies.AddControlScience(vessel.VesselScienceRegionSituation.SituationScalar,
-                $"Control_{(!mbFirst ? casts[eventDef].Item1 : eventDef).ReportData.MessageTemplate.Replace("Flight/FlightReport/Log/Milestone", "")}",
+                $"Control_{(!mbFirst ? milestones[eventDef].Item1 : eventDef).ReportData.MessageTemplate.Replace("Flight/FlightReport/Log/Milestone", "")}",
                 mbFirst);
         // The second argument is the science awarded; the flight report sums it per event key, so
         // every science-bearing event keeps it at index 1 as an integer string.
-        flightReportArgs = new[] { flightReportArgs[0], newSci.ToString() } as string[];
+        flightReportArgs = new[] { flightReportArgs[0], newSci.ToString() };
     }
 
     [HarmonyPrefix]
@@ -306,7 +306,7 @@ public class ReTravelEvents
                 // the Engineering bonus and the difficulty setting; e.g. 120 parts gives
                 // ceil(min(1.8, 3)) = 2, and with no bonus and rewards 1.0 that is 2 science.
                 newSci = (int)Math.Round(
-                    Math.Ceiling(Math.Min((double)(vessel.SimulationObject?.PartOwner?.PartCount ?? 0) * 1.5 / 100, 3)) *
+                    Math.Ceiling(Math.Min((vessel.SimulationObject?.PartOwner?.PartCount ?? 0) * 1.5 / 100, 3)) *
                     (RePlugin.Agencies.GetSciBonus("Engineering") + 1) * scienceRewards);
                 RePlugin.Agencies.AddScience(newSci);
                 RePlugin.Agencies.TryAddRocketScience("Engineering_Assembly", newSci);
