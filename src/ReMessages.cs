@@ -94,16 +94,16 @@ namespace KSRe
             }
             // The bonus lookup uses only the part before the first '_', such as "Biology" from
             // "Biology_DataType".
-            string expName = key.Split('_')[0];
-            // This grants only the bonus share. With FinalScienceValue 10 and bonus 0.2, xpDis is
+            string category = key.Split('_')[0];
+            // This grants only the bonus share. With FinalScienceValue 10 and bonus 0.2, bonusSci is
             // 2, and it is skipped when it rounds to 0.
-            int xpDis = (int)Math.Round(r.FinalScienceValue * RePlugin.Agencies.GetSciBonus(expName));
-            if (xpDis > 0) {
-                RePlugin.Agencies.AddScience(xpDis);
+            int bonusSci = (int)Math.Round(r.FinalScienceValue * RePlugin.Agencies.GetSciBonus(category));
+            if (bonusSci > 0) {
+                RePlugin.Agencies.AddScience(bonusSci);
             }
             // This is the base value plus the bonus, so the same example records 12. It goes to
             // the rocket-science key, not to AddScience.
-            int totalSci = (int)Math.Round(r.FinalScienceValue * (RePlugin.Agencies.GetSciBonus(expName) + 1f));
+            int totalSci = (int)Math.Round(r.FinalScienceValue * (RePlugin.Agencies.GetSciBonus(category) + 1f));
             RePlugin.Agencies.TryAddRocketScience(key, totalSci);
             ReUtil.Delay(1, () => {
                 if (ReTravelEvents.vesselScience.ContainsKey(key)) {
@@ -190,13 +190,13 @@ namespace KSRe
             }
             int totalAdded = 0;
             // When the difficulty option is absent, recovery science is unscaled.
-            if (!GameManager.Instance.Game.SessionManager.TryGetDifficultyOptionState<float>("ScienceRewards", out var scienceRecovery)) {
-                scienceRecovery = 1f;
+            if (!GameManager.Instance.Game.SessionManager.TryGetDifficultyOptionState<float>("ScienceRewards", out var scienceRewards)) {
+                scienceRewards = 1f;
             }
             foreach (KeyValuePair<string, double> pair in scienceEarnings) {
                 // Every earned key gets at least 1 point. With a value of 10, bonus 0.5 and
-                // recovery 1, the result is 15.
-                int val = Math.Max(1, (int)Math.Round(pair.Value * (RePlugin.Agencies.GetSciBonus(pair.Key.Split('_')[0]) + 1f) * scienceRecovery));
+                // rewards 1, the result is 15.
+                int val = Math.Max(1, (int)Math.Round(pair.Value * (RePlugin.Agencies.GetSciBonus(pair.Key.Split('_')[0]) + 1f) * scienceRewards));
                 RePlugin.Agencies.TryAddRocketScience(pair.Key, val);
                 totalAdded += val;
                 // Each lambda captures its own pair and val for the delayed add.
