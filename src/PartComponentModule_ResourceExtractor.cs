@@ -29,7 +29,7 @@ namespace KSRe
 				return;
 
 			// Below sea level counts as in liquid; gas needs atmosphere and being above it.
-			bool inAir = Part.PartOwner?.SimulationObject?.AltitudeFromSeaLevel < 0;
+			bool belowSeaLevel = Part.PartOwner?.SimulationObject?.AltitudeFromSeaLevel < 0;
 
 			double srfVel = (Part.PartOwner?.SimulationObject?.Vessel?.SrfSpeedMagnitude).GetValueOrDefault();
 
@@ -39,10 +39,10 @@ namespace KSRe
 			var validTypes = new System.Collections.Generic.Dictionary<string, bool>
 			{
 				{
-					"Gas", (Part.PartOwner?.SimulationObject?.Vessel?.IsInAtmosphere).GetValueOrDefault() && !inAir
+					"Gas", (Part.PartOwner?.SimulationObject?.Vessel?.IsInAtmosphere).GetValueOrDefault() && !belowSeaLevel
 				},
 				{
-					"Liquid", inAir && situation.ScienceSituation == KSP.Game.Science.ScienceSitutation.Splashed
+					"Liquid", belowSeaLevel && situation.ScienceSituation == KSP.Game.Science.ScienceSitutation.Splashed
 				},
 				{
 					"Solid", situation.ScienceSituation == KSP.Game.Science.ScienceSitutation.Landed && srfVel < 0.1
@@ -76,9 +76,8 @@ namespace KSRe
 				return;
 			}
 
-			double timeCostPerSecond = (deltaUniversalTime);
 			// Costs 1 charge per second; any shortfall skips output for this update.
-			if(Part.PartOwner.ContainerGroup.RemoveResourceUnits(ReUtil.GetResID("ElectricCharge"), timeCostPerSecond) < timeCostPerSecond)
+			if(Part.PartOwner.ContainerGroup.RemoveResourceUnits(ReUtil.GetResID("ElectricCharge"), deltaUniversalTime) < deltaUniversalTime)
 			{
 				dataResourceExtractor.resourceName = "ElectricCharge";
 				return;
@@ -92,12 +91,12 @@ namespace KSRe
 			{
 				// Gas output scales with pressure and 1 plus surface speed, e.g. rate 0.001, 1
 				// atm, 9 m/s gives 0.01 per second.
-				Part.PartOwner.ContainerGroup.AddResourceUnits(resourceID, (deltaUniversalTime) * dataResourceExtractor.rate * (dataResourceExtractor.extractorType == "Gas" ? Part.StaticPressureAtm * (1 + (Part.PartOwner?.SimulationObject?.Vessel?.SrfSpeedMagnitude).GetValueOrDefault(1)) : 1));
+				Part.PartOwner.ContainerGroup.AddResourceUnits(resourceID, deltaUniversalTime * dataResourceExtractor.rate * (dataResourceExtractor.extractorType == "Gas" ? Part.StaticPressureAtm * (1 + (Part.PartOwner?.SimulationObject?.Vessel?.SrfSpeedMagnitude).GetValueOrDefault(1)) : 1));
 			}
 			else
 			{
 				// Solid output goes into this part's own containers, not the vessel's group.
-				Part.PartResourceContainer.AddResourceUnits(resourceID, (deltaUniversalTime) * dataResourceExtractor.rate );
+				Part.PartResourceContainer.AddResourceUnits(resourceID, deltaUniversalTime * dataResourceExtractor.rate );
 			}
 		}
 	}
