@@ -29,8 +29,8 @@ namespace KSRe
             // ksc_campus_generic_admin
             var admin = "ksc_campus_generic_admin";
 
-            var L2 = (GameObject.Find("KSC - Updated(Clone)/Space Center"))?.transform;
-            var campus = (GameObject.Find("Space Center/Campus/ksc_campus"))?.transform;
+            var spaceCenter = GameObject.Find("KSC - Updated(Clone)/Space Center")?.transform;
+            var campus = GameObject.Find("Space Center/Campus/ksc_campus")?.transform;
 
             var rdCenter = GameObject.Find("ksc_campus/buildings_playable/ksc_campus_researchcenter")?.transform;
             if (campus != null) campus.FindChildRecursive("ksc_campus_airtraffic")?.gameObject?.SetActive(isSandbox || scienceManager.IsNodeUnlocked("tNode_1v_aero_02"));
@@ -129,7 +129,7 @@ namespace KSRe
 
             for (int i = 1; i <= 4; i++)
             {
-                if (L2 != null) L2.FindChildRecursive($"LaunchPad 0{i}")?.gameObject?.SetActive(isSandbox ||
+                if (spaceCenter != null) spaceCenter.FindChildRecursive($"LaunchPad 0{i}")?.gameObject?.SetActive(isSandbox ||
                     scienceManager.IsNodeUnlocked($"tNode_{i}v_construction_01"));
             }
 
@@ -137,21 +137,21 @@ namespace KSRe
             // buildings' visibility instead of staying under the space-centre root.
             if (!isSandbox)
             {
-                if (L2 != null) L2.FindChildRecursive("ksc_campus_dock_lower")?.SetParent(campus);
+                if (spaceCenter != null) spaceCenter.FindChildRecursive("ksc_campus_dock_lower")?.SetParent(campus);
 
-                var dockUpper = L2?.FindChildRecursive("ksc_campus_dock_upper");
+                var dockUpper = spaceCenter?.FindChildRecursive("ksc_campus_dock_upper");
 
                 dockUpper?.SetParent(campus);
 
                 dockUpper?.FindChildRecursive("ksc_campus_generic_warehouse02")?.SetParent(vab);
 
-                dockUpper?.FindChildRecursive("ksc_vehicles_crane02")?.SetParent(L2?.FindChildRecursive("ksc_campus_dock"));
+                dockUpper?.FindChildRecursive("ksc_vehicles_crane02")?.SetParent(spaceCenter?.FindChildRecursive("ksc_campus_dock"));
 
                 dockUpper?.FindChildRecursive("ksc_campus_generic_small01 (1)")?.SetParent(rdCenter);
 
                 dockUpper?.FindChildRecursive("ksc_campus_generic_small01 (2)")?.SetParent(astronaut);
 
-                var pad1Spawn = L2?.FindChildRecursive("LaunchPad_spawn_01");
+                var pad1Spawn = spaceCenter?.FindChildRecursive("LaunchPad_spawn_01");
 
                 // Before construction tier 1 is researched, the pad 1 spawn point sits under a
                 // dock warehouse; once it is researched, it is moved to the launch pad unless it
@@ -234,11 +234,11 @@ namespace KSRe
                     // The status string is expected to hold a '>' from a leading tag; the text
                     // after the first '>' is the part shown, and a status without '>' would throw
                     // here.
-                    var statusFromFrame = kerbal.Status.Split('>')[1];
+                    var shownStatus = kerbal.Status.Split('>')[1];
                     // Pads the name so that name, spaces and status take 33 characters, with at
                     // least one space; e.g. a 12-character name and a 9-character status get 12
                     // spaces.
-                    txtMesh.text = kerbal.Name + new string(' ', Math.Max(1, 33 - kerbal.Name.Length - statusFromFrame.Length)) + statusFromFrame;
+                    txtMesh.text = kerbal.Name + new string(' ', Math.Max(1, 33 - kerbal.Name.Length - shownStatus.Length)) + shownStatus;
                     var icon = accordianContent.GetChild(i)?.FindChildRecursive("Icon")?.GetComponent<Image>();
                     if (icon != null)
                     {
