@@ -22,7 +22,6 @@ namespace KSRe
 
         private double lastSlowUpdateUT;
         private float updateDeltaT;
-        private int animTimer;
 
         public virtual PartComponentModule_DamageEVA CompModuleDmg => ComponentModule as PartComponentModule_DamageEVA;
 
@@ -104,7 +103,7 @@ namespace KSRe
             // Damage grows 5 per second of fixed time, e.g. 0.02 s gives 0.1.
             RePlugin.Kerbals.Get(part.SimObjectComponent.PartOwner.SimulationObject.Vessel.DisplayName).AddDamage("Medicine_SpaceExposure", fixedDeltaTime * 5, false);
         }
-        protected virtual void OnModuleSlowUpdate(double fixedDeltaT)
+        protected virtual void OnModuleSlowUpdate(double deltaT)
         {
             // While this part is inspected, restarts the inspect countdown at 7 once it has run
             // out (-1).
