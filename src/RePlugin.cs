@@ -120,13 +120,13 @@ namespace KSRe
             // Collectives are built one delay step after loading instead of inside the save
             // callback itself; setting loading to true keeps Update from running until the game
             // load finishes.
-            ReUtil.Delay(1, new Callback(() => {
+            ReUtil.Delay(1, () => {
                 Agencies = new ReAgencyCollective(data.agencies);
                 Kerbals = new ReKerbalCollective(data.kerbals);
                 KerPals = new KerPalsCollective(data.kerpals);
                 loading = true;
                 ReUtil.Log("Preloaded ✅");
-            }));
+            });
         }
 
         public void OnSaveData(ReSaveData data)
